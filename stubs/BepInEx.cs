@@ -5,9 +5,10 @@ using UnityEngine;
 
 namespace BepInEx;
 
-public class BepInPlugin(string guid, string name, string version) : Attribute
+public class BepInPlugin : Attribute
 {
-    public readonly string GUID = guid, Name = name, Version = version;
+    public readonly string GUID, Name;
+    public BepInPlugin(string guid, string name, string version) => (GUID, Name) = (guid, name);
 }
 
 public class BepInProcess : Attribute
