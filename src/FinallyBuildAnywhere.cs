@@ -107,7 +107,7 @@ public sealed class FinallyBuildAnywhere : BaseUnityPlugin
     public sealed class OriginalFields
     {
         public ZDO Zdo;
-        public readonly int?[] Values = new int?[3];
+        public readonly int?[] Values = new int?[FieldKeys.Length];
     }
 
     [HarmonyPatch(typeof(ZDO), nameof(ZDO.Deserialize))]
